@@ -1011,6 +1011,15 @@ namespace dradaria.agent.module.GenericWMIModule
                                 break;
 
                         }
+
+                        // Nothing is left out, because reading a missing PaddingType gives Nothing.
+                        if (constraint.ConstraintPaddingType != MatrixConstraintPaddingType.Nothing)
+                        {
+                            temp.AppendFormat("         {0}.{1}.{2}.{3}.{4} = {5} \n",
+                                MatrixParser.MatrixPrefix, index,
+                                MatrixParser.ConstraintPrefix, constraintIndex,
+                                MatrixParser.ConstraintPaddingTypeKey, constraint.ConstraintPaddingType);
+                        }
                     }
                 }
 

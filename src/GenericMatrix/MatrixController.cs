@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Management.Instrumentation;
 using System.Text;
 using System.Xml.Serialization;
 using System.Collections.ObjectModel;

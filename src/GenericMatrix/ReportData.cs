@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Management.Instrumentation;
 using System.Xml.Serialization;
 
 using log4net;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Management.Instrumentation;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml.Serialization;
@@ -779,6 +778,12 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                     Logger.Error("GetAverageValue: OverflowException", oex);
                 }
                 throw new GenericException(NLocalMsg.Get_Exception_String("AG_ERR_WMI_026", 2) + m_name);
+            }
+            catch (DivideByZeroException)
+            {
+                // Both scans fell within one second, as the first poll's two passes do; like a
+                // division by zero in a math recipe, the rate is 0.
+                retVal = "0";
             }
             catch (FormatException fex)
             {
