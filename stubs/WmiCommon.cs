@@ -139,7 +139,7 @@ namespace dradaria.agent.framework.wmi.common
             {
                 result.DataValue = (bool)propertyData.Value ? "1" : "0";
             }
-            else
+            else if (propertyData.Value != null)
             {
                 result.DataValue = Convert.ToString(propertyData.Value, CultureInfo.InvariantCulture);
             }

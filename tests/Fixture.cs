@@ -28,7 +28,7 @@ namespace WMIModule.Tests
                   {"Name": "Spooler", "State": "Running", "StartMode": "Auto", "Started": true, "ProcessId": {"UInt32": 1234},
                    "PathName": "C:\\Windows\\spoolsv.exe", "Description": "Prints \"pages\""},
                   {"Name": "W32Time", "State": "Running", "StartMode": "Manual", "Started": true, "ProcessId": {"UInt32": 880},
-                   "PathName": "C:\\Windows\\svchost.exe"},
+                   "PathName": "C:\\Windows\\svchost.exe", "Description": "Syncs \"time\" at C:\\Time"},
                   {"Name": "Fax", "State": "Stopped", "StartMode": "Disabled", "Started": false, "ProcessId": {"UInt32": 0},
                    "PathName": "C:\\Windows\\fxssvc.exe"}
                 ],
