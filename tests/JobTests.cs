@@ -125,7 +125,10 @@ namespace WMIModule.Tests
                 },
                 "AllApproved|$all|COMPARE", "SomeApproved|$some|COMPARE"));
 
-            Assert.Equal(new[] { "AllApproved0=1", "SomeApproved0=0", "SomeApproved1=W32Time,,Fax" }, Fixture.Cooked(response));
+            string[] cooked = Fixture.Cooked(response).ToArray();
+            Assert.Equal(new[] { "AllApproved0=1", "SomeApproved0=0" }, cooked.Take(2));
+            // The unapproved values come in no set order.
+            Assert.Equal(new[] { "Fax", "W32Time" }, cooked[2].Substring("SomeApproved1=".Length).Split(",,").OrderBy(v => v));
         }
 
         [Fact]
