@@ -519,7 +519,7 @@ namespace dradaria.agent.module.GenericWMIModule
                     // different culture settings can change how the timestamp is read.
                     variable.LastScanTime = Convert.ToDateTime(oldTimeStampString);
                 }
-                catch (InvalidCastException)
+                catch (FormatException)
                 {
                     throw new InvalidParameterException(
                             NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "LastScanTime");

@@ -213,6 +213,7 @@ namespace WMIModule.Tests
             Assert.Equal("102", Fixture.Code(Fixture.Run(task.Replace("Win32_Service", "Win32_Nothing"))));
             Assert.Equal("102", Fixture.Code(Fixture.Run(task.Replace("root\\cimv2", "root\\nothing"))));
             Assert.Equal("102", Fixture.Code(Fixture.Run(task.Replace("$st", "st"))));
+            Assert.Equal("102", Fixture.Code(Fixture.Run(task + "Matrix.0.Var.0.OldValue = 5\nMatrix.0.Var.0.OldTimestamp = yesterday\n")));
             Assert.Equal("201", Fixture.Code(Fixture.Run(task.Replace("Value = Fax", "Value = Nothing"))));
 
             Fixture.Host("guarded", "{\"user\": \"ops\", \"password\": \"pw\", \"namespaces\": {\"root\\\\cimv2\": {\"Win32_Service\": [{\"Name\": \"Fax\", \"State\": \"Stopped\"}]}}}");
