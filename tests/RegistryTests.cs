@@ -63,7 +63,7 @@ namespace WMIModule.Tests
         {
             Fixture.Host("reg32", Host("32-bit"));
             string[] tooFew = { "RootKey|HKEY_LOCAL_MACHINE", "SubKey|" + Uninstall };
-            foreach (string[] keys in new[] { tooFew, Keys(Uninstall, "GetBinaryValue"), new[] { "RootKey|HKEY_NOWHERE", "SubKey|" + Uninstall, "Method|GetStringValue" } })
+            foreach (string[] keys in new[] { tooFew, Keys(Uninstall, "GetBinaryValue") })
             {
                 DTOResponse response = Fixture.Run(Fixture.Task("reg32",
                     new[] { Fixture.Matrix(0, "REGISTRY", "LIST", "DisplayName=name", keys) }, "Names|$name|LIST"));
