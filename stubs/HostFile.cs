@@ -83,11 +83,7 @@ namespace System.Management
                 {
                     string name = Word(tokens, ref pos);
                     Expect(tokens, ref pos, "=");
-                    if (pos == tokens.Count || (!tokens[pos].Quoted && (tokens[pos].Text == "," || tokens[pos].Text == "=")))
-                    {
-                        throw new ManagementException(ManagementStatus.InvalidQuery, "Invalid query: " + wql);
-                    }
-                    allOf.Add(new KeyValuePair<string, Token>(name, tokens[pos++]));
+                    allOf.Add(new KeyValuePair<string, Token>(name, Value(tokens, ref pos)));
                     if (pos == tokens.Count)
                     {
                         break;
@@ -286,13 +282,28 @@ namespace System.Management
             return tokens;
         }
 
+        /// <summary>
+        /// A quoted string or a word; not a sign.
+        /// </summary>
+        private static Token Value(List<Token> tokens, ref int pos)
+        {
+            if (pos == tokens.Count || (!tokens[pos].Quoted && (tokens[pos].Text == "," || tokens[pos].Text == "=")))
+            {
+                throw new ManagementException(ManagementStatus.InvalidQuery, "Value expected at token " + pos);
+            }
+            return tokens[pos++];
+        }
+
+        /// <summary>
+        /// A word, such as a class or property name.
+        /// </summary>
         private static string Word(List<Token> tokens, ref int pos)
         {
-            if (pos == tokens.Count || tokens[pos].Quoted || tokens[pos].Text == "," || tokens[pos].Text == "=")
+            if (pos < tokens.Count && tokens[pos].Quoted)
             {
                 throw new ManagementException(ManagementStatus.InvalidQuery, "Name expected at token " + pos);
             }
-            return tokens[pos++].Text;
+            return Value(tokens, ref pos).Text;
         }
 
         private static void Expect(List<Token> tokens, ref int pos, string word)
