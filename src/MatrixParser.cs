@@ -1000,14 +1000,12 @@ namespace dradaria.agent.module.GenericWMIModule
                                    MatrixParser.ConstraintPrefix, constraintIndex,
                                    MatrixParser.ConstraintTypeKey, "Or");
                                 break;
-                            // This branch writes under the Value key, not the Type key, so it
-                            // replaces the constraint value line written just above it. On
-                            // reading, the Hashtable sees a repeated key and throws.
+                            // On reading, ValidateConstraintType rejects this type.
                             default:
                                 temp.AppendFormat("         {0}.{1}.{2}.{3}.{4} = {5} \n",
                                     MatrixParser.MatrixPrefix, index,
                                     MatrixParser.ConstraintPrefix, constraintIndex,
-                                    MatrixParser.ConstraintValueKey, "Invalid type!!!!");
+                                    MatrixParser.ConstraintTypeKey, "Invalid type!!!!");
                                 break;
 
                         }
@@ -1162,11 +1160,9 @@ namespace dradaria.agent.module.GenericWMIModule
                 {
                     string temp = DumpMatrixIntoString(matrixs, scanDetails);
                     writer.Write(temp);
-                    // The flag is set before the using block disposes the writer. An exception
-                    // raised while flushing on dispose still lands in the catch, but the true
-                    // value assigned here stays in result.
-                    result = true;
                 }
+                // The flag is set once the using block has flushed and disposed the writer.
+                result = true;
             }
             catch (Exception)
             {

@@ -58,8 +58,8 @@ namespace dradaria.agent.module.GenericWMIModule
                 // The first pass only stored baseline values for delta variables, so running again
                 // now gives a second sample to compute the delta from.
                 Logger.DebugFormat("TASKID = {0} Executing second scan for the delta values.. Exception: {1}", taskParameter.TaskID, wfnpe.Message);
-                // second run, run to get delta values
-                response = ExecuteWMITask( ref taskParameter, false);
+                // second run, run to get delta values; a COM error here becomes an error response.
+                response = ExecuteWMITask( ref taskParameter, true);
             }
             catch (COMExceptionSpecialHandlingRequired cop)
             {
@@ -68,9 +68,15 @@ namespace dradaria.agent.module.GenericWMIModule
                 System.Threading.Thread.Sleep(20000);
                 // second run, with special handling.
                 Logger.DebugFormat("TASKID = {0} Executing second scan for COM Related error. Exception: {1}", taskParameter.TaskID, cop.Message);
-                // Any exception thrown by this retry is not caught here and propagates out of
-                // Execute.
-                response = ExecuteWMITask( ref taskParameter, true);
+                try
+                {
+                    response = ExecuteWMITask( ref taskParameter, true);
+                }
+                catch (WaitForNextPollingException)
+                {
+                    // the retry stored the baseline values; run again to get delta values.
+                    response = ExecuteWMITask( ref taskParameter, true);
+                }
             }
             catch (Exception e)
             {

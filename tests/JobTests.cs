@@ -52,6 +52,10 @@ namespace WMIModule.Tests
                 new[] { Fixture.Matrix(0, "Win32_Service", "SUM", "ProcessId=pids") }, "Pids|$pids|INT64"));
             Assert.Equal(new[] { "Pids=2114" }, Fixture.Cooked(response));
 
+            DTOResponse real = Fixture.Run(Fixture.Task("winsrv1",
+                new[] { Fixture.Matrix(0, "Win32_OperatingSystem", "SUM", "FreeMemory=free") }, "Free|$free|FLOAT"));
+            Assert.Equal(new[] { "Free=2048.5" }, Fixture.Cooked(real));
+
             DTOResponse names = Fixture.Run(Fixture.Task("winsrv1",
                 new[] { Fixture.Matrix(0, "Win32_Service", "SUM", "Name=names") }, "Names|$names|STRING"));
             Assert.Equal("102", Fixture.Code(names));
@@ -129,6 +133,10 @@ namespace WMIModule.Tests
             Assert.Equal(new[] { "AllApproved0=1", "SomeApproved0=0" }, cooked.Take(2));
             // The unapproved values come in no set order.
             Assert.Equal(new[] { "Fax", "W32Time" }, cooked[2].Substring("SomeApproved1=".Length).Split(",,").OrderBy(v => v));
+
+            // A math result has no matrix with approved values.
+            Assert.Equal("102", Fixture.Code(Fixture.Run(Fixture.Task("winsrv1",
+                new[] { Fixture.Matrix(0, "Win32_Service", "COUNT", "Name=count") }, "Plus|$count 1 +|INT64", "Approved|$Plus|COMPARE"))));
         }
 
         [Fact]
@@ -237,6 +245,13 @@ namespace WMIModule.Tests
         [Fact]
         public void Job12_UnreachableHostAnswers201AfterOneRetry()
         {
+            // Meanwhile a host that is up by the retry answers a delta recipe's two passes.
+            File.Delete(Path.Combine(Fixture.Folder, "latehost.json"));
+            System.Threading.Tasks.Task<DTOResponse> late = System.Threading.Tasks.Task.Run(() => Fixture.Run(Fixture.Task("latehost",
+                new[] { Fixture.Matrix(0, "Win32_Service", "VALUE", "ProcessId=pid") }, "Delta|^pid|UINT32")));
+            Thread.Sleep(3000);
+            Fixture.Host("latehost", Fixture.Services);
+
             Stopwatch watch = Stopwatch.StartNew();
             DTOResponse response = Fixture.Run(Fixture.Task("nosuchhost",
                 new[] { Fixture.Matrix(0, "Win32_Service", "VALUE", "State=st") }, "State|$st|STRING"));
@@ -244,6 +259,7 @@ namespace WMIModule.Tests
             Assert.Equal("201", Fixture.Code(response));
             Assert.Contains("AG_ERR_WMI_005", response.Message);
             Assert.True(watch.Elapsed.TotalSeconds >= 20);
+            Assert.Equal(new[] { "Delta=0" }, Fixture.Cooked(late.Result));
         }
 
         [Fact]

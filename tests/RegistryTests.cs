@@ -20,7 +20,8 @@ namespace WMIModule.Tests
                    "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\App2": {"DisplayName": {"REG_SZ": "App Two"}},
                    "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\App2\\Patch": {"DisplayName": {"REG_SZ": "Patch"}},
                    "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Locked": "denied",
-                   "Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Old": {"DisplayName": {"REG_SZ": "Old 32"}}
+                   "Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Old": {"DisplayName": {"REG_SZ": "Old 32"}},
+                   "SYSTEM\\Setup": {"SystemSetupInProgress": {"REG_DWORD": 0}}
                  }}}
                 """.Replace("ARCH", architecture);
         }
@@ -40,6 +41,12 @@ namespace WMIModule.Tests
                 "Names|$name|LIST"));
 
             Assert.Equal(new[] { "Names=Old 32,null,App One,App Two,null" }, Fixture.Cooked(response));
+
+            // Only the Software branch has a 32-bit node.
+            DTOResponse system = Fixture.Run(Fixture.Task("reg64",
+                new[] { Fixture.Matrix(0, "REGISTRY", "VALUE", "SystemSetupInProgress=setup", Keys("SYSTEM\\Setup", "GetDWORDValue")) },
+                "Setup|$setup|STRING"));
+            Assert.Equal(new[] { "Setup=0" }, Fixture.Cooked(system));
         }
 
         [Fact]

@@ -135,21 +135,27 @@ namespace WMIModule.Tests
         }
 
         [Fact]
-        public void DeltaRollsOverTheTypeMaximum()
+        public void DeltaAndAverageRollOverTheTypeRange()
         {
-            Fixture.Host("wrap", Wrap(4294967290));
+            Fixture.Host("wrap", Wrap(4294967290, 2147483640));
             DTORequest request = Fixture.Request(Fixture.Task("wrap",
-                new[] { Fixture.Matrix(0, "Counter", "VALUE", "Value=value") }, "Delta|^value|UINT32"));
+                new[] { Fixture.Matrix(0, "Counter", "VALUE", "Value=value,Signed=signed") },
+                "Delta|^value|UINT32", "SignedDelta|^signed|INT64", "SignedRate|@signed|INT64"));
             dradaria.agent.module.GenericWMIModule.WMI module = new dradaria.agent.module.GenericWMIModule.WMI();
-            Assert.Equal(new[] { "Delta=0" }, Fixture.Cooked(module.Execute(request)));
+            Assert.Equal(new[] { "Delta=0", "SignedDelta=0", "SignedRate=0" }, Fixture.Cooked(module.Execute(request)));
 
-            Fixture.Host("wrap", Wrap(5));
-            Assert.Equal(new[] { "Delta=10" }, Fixture.Cooked(module.Execute(request)));
+            // Up to the maximum, one step to the minimum, on to the new value.
+            Fixture.Host("wrap", Wrap(5, -2147483640));
+            System.Threading.Thread.Sleep(1000);
+            string[] second = Fixture.Cooked(module.Execute(request)).ToArray();
+            Assert.Equal(new[] { "Delta=11", "SignedDelta=16" }, second.Take(2));
+            Assert.InRange(long.Parse(second[2].Split('=')[1]), 1, 16);
         }
 
-        private static string Wrap(long value)
+        private static string Wrap(long value, int signed)
         {
-            return "{\"namespaces\": {\"root\\\\cimv2\": {\"Counter\": [{\"Value\": {\"UInt32\": " + value + "}}]}}}";
+            return "{\"namespaces\": {\"root\\\\cimv2\": {\"Counter\": [{\"Value\": {\"UInt32\": " + value
+                + "}, \"Signed\": {\"SInt32\": " + signed + "}}]}}}";
         }
     }
 }

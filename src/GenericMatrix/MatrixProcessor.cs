@@ -234,8 +234,9 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                         case AgentDataType.S9:
                         case AgentDataType.R16:
                         {
-                            // The total is a long for every numeric type, including R16.
+                            // The total is a long for the integer types and a double for R16.
                             long fieldSum = 0;
+                            double realSum = 0;
 
                             for (int i = 0; i < dataCount; i++)
                             {
@@ -253,7 +254,14 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                                     // Each value is cast to string, so a value stored as a
                                     // non-string type throws InvalidCastException, which none of
                                     // the handlers below catch. Example: "10", "20", "12" give 42.
-                                    fieldSum += Convert.ToInt64((string)var.CurValue[i]);
+                                    if (var.DataType == AgentDataType.R16)
+                                    {
+                                        realSum += Convert.ToDouble((string)var.CurValue[i]);
+                                    }
+                                    else
+                                    {
+                                        fieldSum += Convert.ToInt64((string)var.CurValue[i]);
+                                    }
                                 }
                                 catch (ArgumentException ex)
                                 {
@@ -282,12 +290,12 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                             }
                             if (Logger.IsDebugEnabled)
                             {
-                                Logger.DebugFormat("ProcessSumData: Sum = {0}", fieldSum);
+                                Logger.DebugFormat("ProcessSumData: Sum = {0}", var.DataType == AgentDataType.R16 ? realSum : fieldSum);
                             }
                             // The old values are removed only after all of them have converted, so
                             // a failure leaves the list unchanged.
                             var.CurValue.RemoveRange(0, dataCount);
-                            var.CurValue.Add(Convert.ToString(fieldSum));
+                            var.CurValue.Add(var.DataType == AgentDataType.R16 ? Convert.ToString(realSum) : Convert.ToString(fieldSum));
                             break;
                         }
                         case AgentDataType.String:

@@ -9,8 +9,8 @@ using dradaria.agent.framework.util;
 namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 {
     /// <summary>
-    /// Reads registry values for each variable across a subkey tree, including the 32-bit view when
-    /// the target OS is 64-bit.
+    /// Reads registry values for each variable across a subkey tree, including the 32-bit view of a
+    /// Software key when the target OS is 64-bit.
     /// </summary>
     public class MatrixRegistryProcessor : MatrixProcessor
     {
@@ -93,7 +93,10 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                 if (osArch == WMIHelper.OSArchitecture.x64BitOS)
                 {
                     cmdReg.is64Bit = true;
-                    //the 32 bit node lives under "Software\Wow6432Node\", so "Wow6432Node\" is inserted after "Software\".
+                }
+                //only the Software branch has a 32 bit node, "Software\Wow6432Node\", so "Wow6432Node\" is inserted after "Software\".
+                if (osArch == WMIHelper.OSArchitecture.x64BitOS && subKey.StartsWith("Software\\", StringComparison.OrdinalIgnoreCase))
+                {
                     string processedSubKey = subKey.Insert("Software\\".Length, "Wow6432Node\\");
                     ArrayList subKeyArray64 = cmdReg.ListSubKeys(rootKey, processedSubKey, recursive);
                     // The empty entry stands for the base key itself, so it becomes

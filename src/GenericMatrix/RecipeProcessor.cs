@@ -631,7 +631,8 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                     (NLocalMsg.Get_Exception_String("AG_ERR_INV_026", "AG_ERR_WMI_014", "AG_ERR_WMI_034",scanDetailIndex.ToString()));
             }
             Variable var = (Variable) m_varMap[scanDetailRecipe];
-            if (var ==null)
+            // A math result (matrix index -1) has no matrix to hold approved values.
+            if (var ==null || var.MatrixIndex < 0)
             {
                 if (Logger.IsErrorEnabled)
                 {
@@ -779,7 +780,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                     Logger.ErrorFormat("ProcessString: Null or empty recipe. Index = {0}", scanDetailIndex);
                 }
                 strBldr.AppendFormat("Empty or null recipe. Index = {0}", scanDetailIndex);
-                throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_INV_26", "AG_ERR_WMI_034", scanDetailIndex.ToString()));
+                throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_INV_026", "AG_ERR_WMI_034", scanDetailIndex.ToString()));
             }
 
             //check recipe must start with '$'

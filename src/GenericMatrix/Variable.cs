@@ -356,14 +356,14 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                         {
                             sbyte oldValue = SByte.Parse((string)m_oldValue[0]);
                             sbyte curValue = SByte.Parse((string)m_curValue[0]);
-                            // A smaller current reading is treated as rollover. The type's maximum
-                            // minus the old value plus the current value is reported; for UInt8,
-                            // old 250 and current 5 give 255 - 250 + 5 = 10.
+                            // A smaller current reading is treated as rollover: the steps up to the
+                            // type's maximum, one to its minimum and on to the current value; for
+                            // UInt8, old 250 and current 5 give 255 - 250 + 5 + 1 = 11.
                             if (curValue < oldValue) //rollover occurs
                             {
                                 // sbyte operands are promoted to int, so this sum is computed in
                                 // int and cannot wrap.
-                                retVal = string.Format("{0}", SByte.MaxValue - oldValue + curValue);
+                                retVal = string.Format("{0}", SByte.MaxValue - oldValue + curValue - SByte.MinValue + 1);
                             }
                             else
                             {
@@ -382,7 +382,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                             {
                                 // byte operands are promoted to int, so this expression is
                                 // computed in int.
-                                retVal = string.Format("{0}", Byte.MaxValue - oldValue + curValue);
+                                retVal = string.Format("{0}", Byte.MaxValue - oldValue + curValue + 1);
                             }
                             else
                             {
@@ -399,7 +399,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                             {
                                 // short operands are promoted to int, so this expression is
                                 // computed in int.
-                                retVal = string.Format("{0}", Int16.MaxValue - oldValue + curValue);
+                                retVal = string.Format("{0}", Int16.MaxValue - oldValue + curValue - Int16.MinValue + 1);
                             }
                             else
                             {
@@ -416,7 +416,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                             {
                                 // ushort operands are promoted to int, so this expression is
                                 // computed in int.
-                                retVal = string.Format("{0}", UInt16.MaxValue - oldValue + curValue);
+                                retVal = string.Format("{0}", UInt16.MaxValue - oldValue + curValue + 1);
                             }
                             else
                             {
@@ -432,8 +432,9 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                             if (curValue < oldValue) //rollover occurs
                             {
                                 // The int arithmetic here is unchecked by default, so a sum past
-                                // Int32.MaxValue wraps without raising OverflowException.
-                                retVal = string.Format("{0}", Int32.MaxValue - oldValue + curValue);
+                                // Int32.MaxValue wraps without raising OverflowException; read as
+                                // UInt32, the wrapped sum is the rollover delta.
+                                retVal = string.Format("{0}", (UInt32)(Int32.MaxValue - oldValue + curValue - Int32.MinValue + 1));
                             }
                             else
                             {
@@ -451,7 +452,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                                 // uint arithmetic stays in uint, and subtracting first keeps the
                                 // intermediate value within range before the current value is
                                 // added.
-                                retVal = string.Format("{0}", UInt32.MaxValue - oldValue + curValue);
+                                retVal = string.Format("{0}", UInt32.MaxValue - oldValue + curValue + 1);
                             }
                             else
                             {
@@ -466,8 +467,9 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 
                             if (curValue < oldValue) //rollover occurs
                             {
-                                // long arithmetic stays in long and is unchecked by default.
-                                retVal = string.Format("{0}", Int64.MaxValue - oldValue + curValue);
+                                // long arithmetic stays in long and is unchecked by default; read
+                                // as UInt64, the wrapped sum is the rollover delta.
+                                retVal = string.Format("{0}", (UInt64)(Int64.MaxValue - oldValue + curValue - Int64.MinValue + 1));
                             }
                             else
                             {
@@ -483,7 +485,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                             if (curValue < oldValue) //rollover occurs
                             {
                                 // ulong arithmetic stays in ulong and is unchecked by default.
-                                retVal = string.Format("{0}", UInt64.MaxValue - oldValue + curValue);
+                                retVal = string.Format("{0}", UInt64.MaxValue - oldValue + curValue + 1);
                             }
                             else
                             {
@@ -619,7 +621,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                                 // The rollover delta is cast to UInt64. The rate is then integer
                                 // division by whole seconds, e.g. a delta of 301 over 60 seconds
                                 // gives 5.
-                                tmpVal = (UInt64)(SByte.MaxValue - oldValue + curValue);
+                                tmpVal = (UInt64)(SByte.MaxValue - oldValue + curValue - SByte.MinValue + 1);
                             }
                             else
                             {
@@ -638,7 +640,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 
                             if (curValue < oldValue) //rollover occurs
                             {
-                                tmpVal = (UInt64)(Byte.MaxValue - oldValue + curValue);
+                                tmpVal = (UInt64)(Byte.MaxValue - oldValue + curValue + 1);
                             }
                             else
                             {
@@ -655,7 +657,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 
                             if (curValue < oldValue) //rollover occurs
                             {
-                                tmpVal = (UInt64)(Int16.MaxValue - oldValue + curValue);
+                                tmpVal = (UInt64)(Int16.MaxValue - oldValue + curValue - Int16.MinValue + 1);
                             }
                             else
                             {
@@ -672,7 +674,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 
                             if (curValue < oldValue) //rollover occurs
                             {
-                                tmpVal = (UInt64)(UInt16.MaxValue - oldValue + curValue);
+                                tmpVal = (UInt64)(UInt16.MaxValue - oldValue + curValue + 1);
                             }
                             else
                             {
@@ -689,7 +691,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 
                             if (curValue < oldValue) //rollover occurs
                             {
-                                tmpVal = (UInt64)(Int32.MaxValue - oldValue + curValue);
+                                tmpVal = (UInt32)(Int32.MaxValue - oldValue + curValue - Int32.MinValue + 1);
                             }
                             else
                             {
@@ -708,7 +710,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
                             {
                                 // The uint result is widened to UInt64 on assignment, so no cast
                                 // is written.
-                                tmpVal = UInt32.MaxValue - oldValue + curValue;
+                                tmpVal = UInt32.MaxValue - oldValue + curValue + 1;
                             }
                             else
                             {
@@ -725,9 +727,9 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 
                             if (curValue < oldValue) //rollover occurs
                             {
-                                // The cast from long to UInt64 is unchecked, so a negative
-                                // difference becomes a very large unsigned number.
-                                tmpVal = (UInt64)(Int64.MaxValue - oldValue + curValue);
+                                // The cast from long to UInt64 is unchecked, so the wrapped sum
+                                // reads as the rollover delta.
+                                tmpVal = (UInt64)(Int64.MaxValue - oldValue + curValue - Int64.MinValue + 1);
                             }
                             else
                             {
@@ -744,7 +746,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
 
                             if (curValue < oldValue) //rollover occurs
                             {
-                                tmpVal = UInt64.MaxValue - oldValue + curValue;
+                                tmpVal = UInt64.MaxValue - oldValue + curValue + 1;
                             }
                             else
                             {
