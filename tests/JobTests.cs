@@ -243,7 +243,7 @@ namespace WMIModule.Tests
         }
 
         [Fact]
-        public void Job12_UnreachableHostAnswers201AfterOneRetry()
+        public async System.Threading.Tasks.Task Job12_UnreachableHostAnswers201AfterOneRetry()
         {
             // Meanwhile a host that is up by the retry answers a delta recipe's two passes.
             File.Delete(Path.Combine(Fixture.Folder, "latehost.json"));
@@ -259,7 +259,7 @@ namespace WMIModule.Tests
             Assert.Equal("201", Fixture.Code(response));
             Assert.Contains("AG_ERR_WMI_005", response.Message);
             Assert.True(watch.Elapsed.TotalSeconds >= 20);
-            Assert.Equal(new[] { "Delta=0" }, Fixture.Cooked(late.Result));
+            Assert.Equal(new[] { "Delta=0" }, Fixture.Cooked(await late));
         }
 
         [Fact]
