@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.module.GenericWMIModule;
@@ -243,11 +244,11 @@ namespace WMIModule.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task Job12_UnreachableHostAnswers201AfterOneRetry()
+        public async Task Job12_UnreachableHostAnswers201AfterOneRetry()
         {
             // Meanwhile a host that is up by the retry answers a delta recipe's two passes.
             File.Delete(Path.Combine(Fixture.Folder, "latehost.json"));
-            System.Threading.Tasks.Task<DTOResponse> late = System.Threading.Tasks.Task.Run(() => Fixture.Run(Fixture.Task("latehost",
+            Task<DTOResponse> late = Task.Run(() => Fixture.Run(Fixture.Task("latehost",
                 new[] { Fixture.Matrix(0, "Win32_Service", "VALUE", "ProcessId=pid") }, "Delta|^pid|UINT32")));
             Thread.Sleep(3000);
             Fixture.Host("latehost", Fixture.Services);
