@@ -465,7 +465,7 @@ namespace dradaria.agent.module.GenericWMIModule
         /// OldValue and OldTimestamp together form optional delta state carried over from an
         /// earlier scan.
         /// </summary>
-        private static Variable ParseVariabe(Hashtable parameters, int matrixIndex, int variableIndex)
+        private static Variable ParseVariable(Hashtable parameters, int matrixIndex, int variableIndex)
         {
             Variable variable = new Variable();
 
@@ -544,44 +544,44 @@ namespace dradaria.agent.module.GenericWMIModule
                 MatrixParser.ConstraintParamKey);
             string param = ParseString(parameters, builder.ToString());
 
-            StringBuilder builder1 = new StringBuilder();
-            builder1.AppendFormat("{0}.{1}.{2}.{3}.{4}",
+            StringBuilder valueBuilder = new StringBuilder();
+            valueBuilder.AppendFormat("{0}.{1}.{2}.{3}.{4}",
                 MatrixParser.MatrixPrefix, matrixIndex,
                 MatrixParser.ConstraintPrefix, constraintIndex,
                 MatrixParser.ConstraintValueKey);
 
-            string value = ParseString(parameters, builder1.ToString());
+            string value = ParseString(parameters, valueBuilder.ToString());
 
 
-            StringBuilder builder2 = new StringBuilder();
-            builder2.AppendFormat("{0}.{1}.{2}.{3}.{4}",
+            StringBuilder typeBuilder = new StringBuilder();
+            typeBuilder.AppendFormat("{0}.{1}.{2}.{3}.{4}",
                 MatrixParser.MatrixPrefix, matrixIndex,
                 MatrixParser.ConstraintPrefix, constraintIndex,
                 MatrixParser.ConstraintTypeKey);
-            string typeValue = ParseNullableString(parameters, builder2.ToString());
+            string typeValue = ParseNullableString(parameters, typeBuilder.ToString());
 
             MatrixConstraintType type = MatrixConstraintType.Invalid;
             type = ValidateConstraintType(typeValue);
             if (type == MatrixConstraintType.Invalid)
             {
                 throw new InvalidParameterException(
-                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "type :" + builder2.ToString());
+                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "type :" + typeBuilder.ToString());
 
             }
 
-            StringBuilder builder3 = new StringBuilder();
-            builder3.AppendFormat("{0}.{1}.{2}.{3}.{4}",
+            StringBuilder paddingTypeBuilder = new StringBuilder();
+            paddingTypeBuilder.AppendFormat("{0}.{1}.{2}.{3}.{4}",
                 MatrixParser.MatrixPrefix, matrixIndex,
                 MatrixParser.ConstraintPrefix, constraintIndex,
                 MatrixParser.ConstraintPaddingTypeKey);
-            string paddingTypeValue = ParseNullableString(parameters, builder3.ToString());
+            string paddingTypeValue = ParseNullableString(parameters, paddingTypeBuilder.ToString());
 
             MatrixConstraintPaddingType paddingType = MatrixConstraintPaddingType.Invalid;
             paddingType = ValidateConstraintPaddingType(paddingTypeValue);
             if (paddingType == MatrixConstraintPaddingType.Invalid)
             {
                 throw new InvalidParameterException(
-                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "PaddingType :" + builder3.ToString());
+                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "PaddingType :" + paddingTypeBuilder.ToString());
 
             }
 
@@ -624,14 +624,14 @@ namespace dradaria.agent.module.GenericWMIModule
                     NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "Size :" + Convert.ToString(index));
             }
 
-            StringBuilder builder1 = new StringBuilder();
-            builder1.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.ConstraintSizeKey);
+            StringBuilder constraintSizeBuilder = new StringBuilder();
+            constraintSizeBuilder.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.ConstraintSizeKey);
             // Zero or negative sizes make the loops below run zero times, so nothing is read.
-            int constraintSize = ParseNullableInteger(parameters, builder1.ToString());
+            int constraintSize = ParseNullableInteger(parameters, constraintSizeBuilder.ToString());
 
-            StringBuilder builder2 = new StringBuilder();
-            builder2.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.ComparingSizeKey);
-            int comparingSize = ParseNullableInteger(parameters, builder2.ToString());
+            StringBuilder comparingSizeBuilder = new StringBuilder();
+            comparingSizeBuilder.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.ComparingSizeKey);
+            int comparingSize = ParseNullableInteger(parameters, comparingSizeBuilder.ToString());
 
 
             StringBuilder nameSpaceBuilder = new StringBuilder();
@@ -644,36 +644,36 @@ namespace dradaria.agent.module.GenericWMIModule
             string className = ParseString(parameters, classNameBuilder.ToString());
             result.ClassName = className;
 
-            StringBuilder builder4 = new StringBuilder();
-            builder4.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.MatrixImplMethodKey);
-            string implMethodString = ParseString(parameters, builder4.ToString());
+            StringBuilder implMethodBuilder = new StringBuilder();
+            implMethodBuilder.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.MatrixImplMethodKey);
+            string implMethodString = ParseString(parameters, implMethodBuilder.ToString());
             MatrixImplMethod implMethod = ValidateImpMethod(implMethodString);
             if (implMethod == MatrixImplMethod.Invalid)
             {
                 throw new InvalidParameterException(
-                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "Method : " + builder4.ToString());
+                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "Method : " + implMethodBuilder.ToString());
             }
             result.ImplMethod = implMethod;
 
 
-            StringBuilder builder5 = new StringBuilder();
-            builder5.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.MatrixProcessTypeKey);
-            string processType = ParseString(parameters, builder5.ToString());
+            StringBuilder processTypeBuilder = new StringBuilder();
+            processTypeBuilder.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.MatrixProcessTypeKey);
+            string processType = ParseString(parameters, processTypeBuilder.ToString());
             MatrixProcessingType type = ValidateProcessingType(processType);
             if (type == MatrixProcessingType.Invalid)
             {
                 throw new InvalidParameterException(
-                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "Type : " + builder5.ToString());
+                    NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + "Type : " + processTypeBuilder.ToString());
             }
             result.ProcessType = type;
 
-            //Parse the fliter type
-            StringBuilder builder6 = new StringBuilder();
-            builder6.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.MatrixFilterTypeKey);
-            string fliterString = ParseNullableString(parameters, builder6.ToString());
+            //Parse the filter type
+            StringBuilder filterTypeBuilder = new StringBuilder();
+            filterTypeBuilder.AppendFormat("{0}.{1}.{2}", MatrixParser.MatrixPrefix, index, MatrixParser.MatrixFilterTypeKey);
+            string filterString = ParseNullableString(parameters, filterTypeBuilder.ToString());
             // The null test is only defensive, since ParseNullableString returns string.Empty for
             // a missing key.
-            if (fliterString != null && string.Compare(fliterString, MatrixParser.MatrixRemoveHotFix, true) == 0)
+            if (filterString != null && string.Compare(filterString, MatrixParser.MatrixRemoveHotFix, true) == 0)
             {
                 result.FilterType = MatrixFilterType.RemoveHotFix;
             }
@@ -686,7 +686,7 @@ namespace dradaria.agent.module.GenericWMIModule
             //Parse Variable
             for (int varIndex = 0; varIndex < varSize; varIndex++)
             {
-                result.Variables.Add(ParseVariabe(parameters, index, varIndex));
+                result.Variables.Add(ParseVariable(parameters, index, varIndex));
             }
 
             //Parse Constraint
@@ -707,7 +707,7 @@ namespace dradaria.agent.module.GenericWMIModule
                 }
             }
 
-            // Because varSize > 0 was enforced earlier and every ParseVariabe either returns or
+            // Because varSize > 0 was enforced earlier and every ParseVariable either returns or
             // throws, this check is a backstop.
             if (result.Variables.Count == 0)
             {
@@ -938,7 +938,7 @@ namespace dradaria.agent.module.GenericWMIModule
                             MatrixParser.VarNameKey, variable.Name);
 
                         // OldValue and OldTimestamp are written only when HasDeltaValue is set,
-                        // and only OldValue[0] is written. This mirrors ParseVariabe, which stores
+                        // and only OldValue[0] is written. This mirrors ParseVariable, which stores
                         // a single old value.
                         if (variable.HasDeltaValue)
                         {
@@ -1304,10 +1304,10 @@ namespace dradaria.agent.module.GenericWMIModule
                 recipeBuilder.AppendFormat("{0}.{1}.{2}", ScanDetailPrefix, i, ScanDetailRecipeKey);
                 string recipe = ParseString(parameters, recipeBuilder.ToString());
 
-                StringBuilder TypeBuilder = new StringBuilder();
-                TypeBuilder.AppendFormat("{0}.{1}.{2}", ScanDetailPrefix, i, ScanDetailTypeKey);
+                StringBuilder typeBuilder = new StringBuilder();
+                typeBuilder.AppendFormat("{0}.{1}.{2}", ScanDetailPrefix, i, ScanDetailTypeKey);
 
-                string type = ParseString(parameters, TypeBuilder.ToString());
+                string type = ParseString(parameters, typeBuilder.ToString());
                 AgentDataType scanDetailType = ValidateScanDetailType(type);
                 // A type that is present but unrecognised is reported together with its text. A
                 // missing type has already failed inside ParseString.
