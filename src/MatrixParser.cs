@@ -329,9 +329,6 @@ namespace dradaria.agent.module.GenericWMIModule
                 return MatrixConstraintType.And;
             }
 
-            // The result of ToUpper is discarded. Matching is already case-insensitive through the
-            // ignoreCase argument of string.Compare.
-            value.ToUpper();
             if (string.Compare(value, "AND", true) == 0)
             {
                 result = MatrixConstraintType.And;
@@ -356,7 +353,6 @@ namespace dradaria.agent.module.GenericWMIModule
                 return MatrixConstraintPaddingType.Nothing;
             }
 
-            value.ToUpper();
             if (string.Compare(value, "DoubleQuote", true) == 0)
             {
                 result = MatrixConstraintPaddingType.DoubleQuote;
@@ -467,8 +463,6 @@ namespace dradaria.agent.module.GenericWMIModule
         /// </summary>
         private static Variable ParseVariable(Hashtable parameters, int matrixIndex, int variableIndex)
         {
-            Variable variable = new Variable();
-
             StringBuilder builder = new StringBuilder();
 
             builder.AppendFormat("{0}.{1}.{2}.{3}.{4}",
@@ -501,9 +495,7 @@ namespace dradaria.agent.module.GenericWMIModule
                 MatrixParser.VarOldTimeStampKey);
             string oldTimeStampString = ParseNullableString(parameters, builder.ToString());
 
-            // This replaces the default Variable created at the top, so only this constructed
-            // instance is returned.
-            variable = new Variable(property, name);
+            Variable variable = new Variable(property, name);
             variable.VarIndex = variableIndex;
             variable.MatrixIndex = matrixIndex;
             // Delta state is keyed on OldValue alone. If OldValue is present, OldTimestamp has to
@@ -560,8 +552,7 @@ namespace dradaria.agent.module.GenericWMIModule
                 MatrixParser.ConstraintTypeKey);
             string typeValue = ParseNullableString(parameters, typeBuilder.ToString());
 
-            MatrixConstraintType type = MatrixConstraintType.Invalid;
-            type = ValidateConstraintType(typeValue);
+            MatrixConstraintType type = ValidateConstraintType(typeValue);
             if (type == MatrixConstraintType.Invalid)
             {
                 throw new InvalidParameterException(
@@ -576,8 +567,7 @@ namespace dradaria.agent.module.GenericWMIModule
                 MatrixParser.ConstraintPaddingTypeKey);
             string paddingTypeValue = ParseNullableString(parameters, paddingTypeBuilder.ToString());
 
-            MatrixConstraintPaddingType paddingType = MatrixConstraintPaddingType.Invalid;
-            paddingType = ValidateConstraintPaddingType(paddingTypeValue);
+            MatrixConstraintPaddingType paddingType = ValidateConstraintPaddingType(paddingTypeValue);
             if (paddingType == MatrixConstraintPaddingType.Invalid)
             {
                 throw new InvalidParameterException(
