@@ -30,8 +30,8 @@ namespace dradaria.agent.module.GenericWMIModule
         private const string MatrixObjectKey = "MatrixObject";
         private const string ScanDetailObjectKey = "ScanDetailObject";
         private const string SpecialHandlingMessage = "Special Handling Reqired";
-        private const string COMException = "comexception";
-        private const string COM_Exception = "com exception";
+        private const string COMExceptionMessage = "comexception";
+        private const string COMExceptionSpacedMessage = "com exception";
 
         #endregion
 
@@ -539,8 +539,8 @@ namespace dradaria.agent.module.GenericWMIModule
 
             if (errorMsg.Contains("AG_ERR_WMI_005") || 
                 errorMsg.Contains("AG_ERR_WMIREG_002") || 
-                errorMsg.ToLower().Contains(COMException) ||
-                errorMsg.ToLower().Contains(COM_Exception))
+                errorMsg.ToLower().Contains(COMExceptionMessage) ||
+                errorMsg.ToLower().Contains(COMExceptionSpacedMessage))
             {
                 return true;
             }

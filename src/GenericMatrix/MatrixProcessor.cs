@@ -22,8 +22,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
         /// </summary>
         protected MatrixProcessor()
         {
-            Type typ = this.GetType();
-            Logger = new AgentLog(LogManager.GetLogger(typ));
+            Logger = new AgentLog(LogManager.GetLogger(this.GetType()));
         }
 
         /// <summary>

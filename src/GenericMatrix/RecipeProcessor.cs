@@ -503,8 +503,7 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
             // The closing comma lets the last approved entry be matched with the same two-comma
             // rule as the others.
             compareStringBldr.Append(",");
-            string toMatch;
-            toMatch = compareStringBldr.ToString();
+            string toMatch = compareStringBldr.ToString();
 
             // Compare each data value to see if it's in the comparisonList already
             string item;

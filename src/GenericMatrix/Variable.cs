@@ -204,7 +204,6 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
         public Variable()
         {
         }
-        #region C# conversion
 
         /// <summary>
         /// Add a new value to m_curValue array
@@ -214,8 +213,6 @@ namespace dradaria.agent.module.GenericWMIModule.GenericMatrix
         {
             m_curValue.Add(value);
         }
-
-        #endregion
 
         /// <summary>
         /// Remove null data object in curValue
